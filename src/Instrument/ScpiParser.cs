@@ -1,0 +1,310 @@
+using ETS.Base.VM;
+using SolsaRel.Collection;
+using ETS.Extensions;
+using ETS.Base.Extensions;
+using ETS.Base.Utils;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Input;
+
+namespace SolsaRel.Instrument
+{
+    /// <summary>
+    /// Root of the command tree. Splits incoming text at semicolons and parses and dispatches each
+    /// command.
+    /// </summary>
+    public class ScpiParser : ScpiItem
+    {
+        public ThreadSafeObservableCollection<ScpiCommandItem> ExecutionQueue =
+            new ThreadSafeObservableCollection<ScpiCommandItem>();
+
+        public ThreadSafeObservableCollection<ScpiCommandItem> ProcessedQueue =
+            new ThreadSafeObservableCollection<ScpiCommandItem>();
+
+        public ScpiParser()
+        {
+            _init();
+        }
+
+        private void _init()
+        {
+            // Caps the history of processed commands.
+            ProcessedQueue.MaxItems = 1000;
+        }
+
+        public delegate bool CommandHandler(ScpiCommandItem sci);
+        public event CommandHandler ExecutionHandler;
+        public event CommandHandler UnknownCommand;
+
+        /// <summary>
+        /// CommandList property
+        /// </summary>
+        public List<string> CommandList
+        {
+            get
+            {
+                return AppendChildNames(this);
+            }
+        }
+
+        /// <summary>
+        /// IsPause property
+        /// </summary>
+        public bool IsPause
+        {
+            get;
+            internal set;
+        }
+
+        /// <summary>
+        /// Builds full colon-joined paths down to each leaf; the root has no name, so its prefix is
+        /// left out.
+        /// </summary>
+        private List<string> AppendChildNames(ScpiItem scpiItem)
+        {
+            var list = new List<string>();
+            foreach (var kvp in scpiItem.ScpiItems)
+            {
+                foreach (var item2 in AppendChildNames(kvp.Value))
+                {
+                    var name = item2;
+                    if (scpiItem.Name.IsValid())
+                    {
+                        name = scpiItem.Name + ":" + item2;
+                    }
+                    list.Add(name);
+                }
+            }
+            if (list.Count == 0)
+            {
+                list.Add(scpiItem.Name);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Stops at the first command that fails, so later commands after a semicolon are not run.
+        /// </summary>
+        internal bool Execute(string command)
+        {
+            try
+            {
+                var cmds = command.Split(';');
+                foreach (var cmd in cmds)
+                {
+                    if (!ExecuteCommand(cmd))
+                    {
+                        return false;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// A registered ExecutionHandler replaces running the node delegate. Exceptions return
+        /// false.
+        /// </summary>
+        internal bool ExecuteCommand(string commandString)
+        {
+            try
+            {
+                var commandController = Parse(commandString);
+                if (!commandController.IsValid)
+                {
+                    return OnUnknownCommand(commandController);
+                }
+                if (ExecutionHandler.IsNotNull())
+                {
+                    return ExecutionHandler(commandController);
+                }
+                return commandController.ScpiItem.Execute(commandController);
+            }
+            catch (Exception ex)
+            {
+                ex.Noop();
+            }
+            return false;
+        }
+
+        ScpiCommandItem Parse(string commandString)
+        {
+            try
+            {
+                List<string> commandParams;
+                ScpiItem scpiItem;
+                bool isQuery;
+                Parse(commandString, out scpiItem, out commandParams, out isQuery);
+                var commandController = new ScpiCommandItem(null, commandString, scpiItem, commandParams, isQuery);
+                return commandController;
+            }
+            catch (Exception e1)
+            {
+                throw new Exception("ScpiCommandItem.Parse - parser exception (" + e1.Message + ")");
+            }
+        }
+
+        /// <summary>
+        /// The first parameter is the command name itself. Only the first name part is checked for
+        /// a query mark.
+        /// </summary>
+        public bool Parse(string commandString, out ScpiItem scpiItem, out List<string> commandParams, out bool isQuery)
+        {
+            scpiItem = null;
+            commandParams = null;
+            isQuery = false;
+
+            // Text with a semicolon is refused; callers split it beforehand.
+            if (commandString.Contains(';'))
+            {
+                return false;
+            }
+            var strArray2 = commandString.Split(' ');
+            var commandName = strArray2[0];
+            commandParams = new List<string>();
+            foreach (var str in strArray2)
+            {
+                commandParams.Add(str);
+            }
+            var nameParts = commandName.Split(':');
+            if (nameParts.IsEmpty())
+            {
+                return false;
+            }
+            isQuery = nameParts[0].Contains('?');
+            scpiItem = Find(nameParts, true, true);
+            return true;
+        }
+
+        /// <summary>
+        /// Asynchronous commands run on another thread and skip the execution queue and handler;
+        /// unknown commands are still queued before UnknownCommand is raised.
+        /// </summary>
+        internal bool Process(object id, string command)
+        {
+            try
+            {
+                var cmds = command.Split(';');
+                foreach (var cmd in cmds)
+                {
+                    var scpiCommands = Parse(cmd);
+                    if (scpiCommands.IsNull())
+                    {
+                        continue;
+                    }
+                    scpiCommands.ID = id;
+                    if (!scpiCommands.IsValid)
+                    {
+                        AddToExecutionQueue(scpiCommands);
+                        OnUnknownCommand(scpiCommands);
+                    }
+                    else if (scpiCommands.IsAsynchronousCommand)
+                    {
+                        ThreadUtils.Run(() =>
+                        {
+                            scpiCommands.Execute(scpiCommands);
+                        });
+                    }
+                    else
+                    {
+                        AddToExecutionQueue(scpiCommands);
+                        OnExceutionHandler(scpiCommands);
+                    }
+                }
+            }
+            catch (Exception e1)
+            {
+                e1.IsNotNull();
+                return false;
+            }
+            return true;
+        }
+
+        private ScpiCommandItem AddToExecutionQueue(ScpiCommandItem sci)
+        {
+            ExecutionQueue.Add(sci);
+            return sci;
+        }
+
+        private bool OnUnknownCommand(ScpiCommandItem sci)
+        {
+            if (this.UnknownCommand.IsNotNull() && UnknownCommand(sci))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        private bool OnExceutionHandler(ScpiCommandItem sci)
+        {
+            if (ExecutionHandler.IsNotNull() && ExecutionHandler(sci))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        internal void ClearQueues()
+        {
+            ExecutionQueue.Clear();
+            ProcessedQueue.Clear();
+        }
+    }
+
+    /// <summary>
+    /// Wraps an Action for ICommand; CanExecute is always true.
+    /// </summary>
+    public class SimpleCommandDelegate : ICommand
+    {
+        
+        Action<object> _executeDelegate;
+
+        public SimpleCommandDelegate() { }
+        public SimpleCommandDelegate(Action<object> executeDelegate)
+        {
+            _executeDelegate = executeDelegate;
+        }
+        public void Execute(object parameter)
+        {
+            _executeDelegate(parameter);
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        public event EventHandler CanExecuteChanged;
+    }
+
+    public class ScpiDelegateCommand : ICommand
+    {
+        ScpiCommandHandler _executeDelegate;
+
+        public ScpiDelegateCommand() { }
+        public ScpiDelegateCommand(ScpiCommandHandler executeDelegate)
+        {
+            _executeDelegate = executeDelegate;
+        }
+        public void Execute(ScpiCommandItem ci, object parameter)
+        {
+            _executeDelegate(ci, parameter);
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        public event EventHandler CanExecuteChanged;
+
+        public void Execute(object parameter)
+        {
+        }
+    }
+}
