@@ -1,5 +1,5 @@
 using Infragistics.Controls.Charts;
-using PRIVALIN.Base.Utils;
+using ETS.Base.Utils;
 using System.Windows;
 using System.Windows.Media;
 

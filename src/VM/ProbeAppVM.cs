@@ -282,7 +282,7 @@ namespace SolsaRel.VM
 				double result = 0.0;
 				// A frequency string that ConvertUtils cannot parse is ignored without any
 				// message. The setting and the probes keep their old value.
-				if (ConvertUtils.FreqToDouble(value, ref result))
+				if (ConvertUtils.FreqToDouble(value, out result))
 				{
 					_data.Frequency = value;
 					base.OnPropertyChanged("Frequency");

@@ -248,6 +248,7 @@ namespace SolsaRel.VM
 
         void OnSave()
         {
+            ConfigurationChangedEvent?.Invoke(this);
         }
         public ICommand SaveConfigurationCommand { get; set; }
 

@@ -1,6 +1,6 @@
-using PRIVALIN.Base.Extensions;
-using PRIVALIN.Base.Utils;
-using PRIVALIN.Base.VM;
+using ETS.Base.Extensions;
+using ETS.Base.Utils;
+using ETS.Base.VM;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
