@@ -3,6 +3,7 @@ using SolsaRel.Instrument;
 using SolsaRel.Interfaces;
 using SolsaRel.Model;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -17,6 +18,7 @@ namespace SolsaRel.Tests
     class FakeProbe : IOInterface
     {
         public List<string> Commands = new List<string>();
+        public int Delay;
 
         public string Query(string cmd)
         {
@@ -24,6 +26,7 @@ namespace SolsaRel.Tests
             {
                 Commands.Add(cmd);
             }
+            Thread.Sleep(Delay);
             return "answer to " + cmd.Trim() + "\r";
         }
 
@@ -90,10 +93,42 @@ namespace SolsaRel.Tests
                 Board.ControllerWrite(0, "H5");
                 Assert.Equal("answer to H5", Board.ControllerRead(0, 5000));
                 Assert.Equal(new[] { "H5\r" }, probe.Commands);
+
+                // Stopping waits for a probe that is slow to answer.
+                probe.Delay = 2000;
+                Board.ControllerWrite(0, "*IDN?");
+                Assert.True(SpinWait.SpinUntil(() => { lock (probe.Commands) return probe.Commands.Count == 2; }, 5000));
+                instrument.StopServer();
+                Assert.False(instrument.IsRunning);
             }
             finally
             {
                 instrument.StopServer();
+            }
+        }
+
+        [Fact]
+        public void GpibServerStillBusyAfterStopsWaitDoesNotStartAgain()
+        {
+            var server = new GPIBServer();
+            server.InboundQueue.CollectionChanged += (sender, e) =>
+            {
+                if (e.Action == NotifyCollectionChangedAction.Add)
+                {
+                    Thread.Sleep(6500);
+                }
+            };
+            Assert.True(server.Start(2, 5));
+            try
+            {
+                Board.ControllerWrite(2, "H5");
+                Assert.True(SpinWait.SpinUntil(() => server.InboundQueue.Count == 1, 5000));
+                Assert.False(server.Start(2, 5));
+                Assert.True(server.IsRunning);
+            }
+            finally
+            {
+                server.Stop();
             }
         }
 

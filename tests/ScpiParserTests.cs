@@ -34,6 +34,8 @@ namespace SolsaRel.Tests
             Assert.Null(Find("ME:VOLT", out isQuery));
             Find("MEAS?", out isQuery);
             Assert.True(isQuery);
+            Assert.Same(_voltage, Find("MEAS:VOLT?", out isQuery));
+            Assert.True(isQuery);
         }
 
         [Fact]
@@ -51,6 +53,10 @@ namespace SolsaRel.Tests
             _executed.Clear();
             Assert.False(_parser.Execute("MEAS:VOLT;BOGUS;MEAS:VOLT"));
             Assert.Equal(new[] { "MEAS:VOLT" }, _executed);
+
+            _executed.Clear();
+            Assert.True(_parser.Execute("MEAS:VOLT; MEAS:VOLT;"));
+            Assert.Equal(2, _executed.Count);
         }
     }
 }

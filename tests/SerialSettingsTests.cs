@@ -26,6 +26,9 @@ namespace SolsaRel.Tests
             vm.Timeout = 0;
             Assert.Equal(-1, port.ReadTimeout);
             Assert.Equal(-1, port.WriteTimeout);
+
+            Assert.Equal("19200", new SerialPortVM(ConfiguredPort()).BaudRate);
+            new SerialPortVM().Refresh();
         }
 
         static SerialPort ConfiguredPort()

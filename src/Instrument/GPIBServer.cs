@@ -127,16 +127,21 @@ namespace SolsaRel.Instrument
 
         /// <summary>
         /// Stops any running loop first so that only one worker owns the board, then reopens it.
-        /// Returns false and sets Exception if opening or starting throws.
+        /// Returns false and sets Exception if the earlier loop does not stop, or if opening or
+        /// starting throws.
         /// </summary>
         public bool Start(int board, int primaryAddress)
         {
             try
             {
-                Stop();
+                if (!Stop())
+                {
+                    throw new Exception("The GPIB server is still busy and has not stopped");
+                }
                 BoardIndex = board;
                 PrimaryAddress = primaryAddress;
                 Open();
+                _stop = false;
                 _serverWorker = new BackgroundWorker();
                 _serverWorker.WorkerSupportsCancellation = true;
                 _serverWorker.DoWork += (sender, e) =>
@@ -154,9 +159,8 @@ namespace SolsaRel.Instrument
         }
 
         /// <summary>
-        /// Asks the loop to end and waits for the worker; the elapsed check is in Stopwatch ticks,
-        /// so after one sleep the wait normally ends, and the method returns true even if the
-        /// worker is still busy.
+        /// Asks the loop to end and waits up to about five seconds for it; returns false if the loop
+        /// is still running then.
         /// </summary>
         public bool Stop()
         {
@@ -167,20 +171,20 @@ namespace SolsaRel.Instrument
             }
             var sw = new Stopwatch();
             sw.Start();
-            while (_serverWorker.IsBusy)
+            while (IsRunning)
             {
                 Thread.Sleep(1000);
-                if (sw.ElapsedTicks > (10000000 / 2000))
+                if (sw.ElapsedMilliseconds > 5000)
                 {
                     break;
                 }
             }
-            return true;
+            return !IsRunning;
         }
 
         /// <summary>
         /// Disposes any earlier board before creating a new one; a failure is kept in Exception
-        /// instead of thrown.
+        /// and thrown on.
         /// </summary>
         private void Open()
         {
@@ -192,6 +196,7 @@ namespace SolsaRel.Instrument
             catch (Exception e)
             {
                 Exception = e;
+                throw;
             }
         }
 
@@ -263,9 +268,6 @@ namespace SolsaRel.Instrument
                 WaitingToWrite = false;
                 IAsyncResult iResult = null;
                 GpibState = GpibDeviceStates.None;
-                // Reset after setup, so a Stop issued before this point is overwritten and the
-                // loop still runs.
-                _stop = false;
                 while (!_stop)
                 {
                     try
@@ -375,7 +377,7 @@ namespace SolsaRel.Instrument
                                         TraceState("SYNC Write");
                                         // The response is removed only after the write returns, so
                                         // a failed write leaves it at the head of the queue.
-                                        OutboundQueue.Pop();
+                                        OutboundQueue.Remove(response);
                                         SnapWriteEndTime();
                                     }
                                     else
@@ -445,10 +447,10 @@ namespace SolsaRel.Instrument
             }
             finally
             {
-                // Whatever ends the loop, the running flag drops, the board is released and
+                // Whatever ends the loop, the board is released, the running flag drops and
                 // listeners are told.
-                IsRunning = false;
                 Close();
+                IsRunning = false;
                 OnServerStopped();
             }
             return null;

@@ -93,6 +93,11 @@ namespace SolsaRel.Instrument
                 var cmds = command.Split(';');
                 foreach (var cmd in cmds)
                 {
+                    // Blank pieces, as after a trailing ';', are no commands.
+                    if (!cmd.IsValid())
+                    {
+                        continue;
+                    }
                     if (!ExecuteCommand(cmd))
                     {
                         return false;
@@ -150,8 +155,8 @@ namespace SolsaRel.Instrument
         }
 
         /// <summary>
-        /// The first parameter is the command name itself. Only the first name part is checked for
-        /// a query mark.
+        /// The first parameter is the command name itself. A query mark on the last name part marks
+        /// a query and is left out of the lookup.
         /// </summary>
         public bool Parse(string commandString, out ScpiItem scpiItem, out List<string> commandParams, out bool isQuery)
         {
@@ -164,7 +169,7 @@ namespace SolsaRel.Instrument
             {
                 return false;
             }
-            var strArray2 = commandString.Split(' ');
+            var strArray2 = commandString.Trim().Split(' ');
             var commandName = strArray2[0];
             commandParams = new List<string>();
             foreach (var str in strArray2)
@@ -176,7 +181,8 @@ namespace SolsaRel.Instrument
             {
                 return false;
             }
-            isQuery = nameParts[0].Contains('?');
+            isQuery = nameParts[nameParts.Length - 1].Contains('?');
+            nameParts[nameParts.Length - 1] = nameParts[nameParts.Length - 1].TrimEnd('?');
             scpiItem = Find(nameParts, true, true);
             return true;
         }
@@ -192,6 +198,10 @@ namespace SolsaRel.Instrument
                 var cmds = command.Split(';');
                 foreach (var cmd in cmds)
                 {
+                    if (!cmd.IsValid())
+                    {
+                        continue;
+                    }
                     var scpiCommands = Parse(cmd);
                     if (scpiCommands.IsNull())
                     {

@@ -9,6 +9,7 @@ using SolsaRel.VM;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Windows.Media;
@@ -98,8 +99,11 @@ namespace SolsaRel.Model {
             }
         }
 
+        /// <summary>
+        /// A new port starts at the probe's 115200 baud; a saved configuration replaces it.
+        /// </summary>
         [XmlIgnore]
-        public SerialPort SerialPort { get => _serialPort = _serialPort ?? new SerialPort(); set => _serialPort = value; }
+        public SerialPort SerialPort { get => _serialPort = _serialPort ?? new SerialPort { BaudRate = 115200 }; set => _serialPort = value; }
         /// <summary>
         /// Reading this always rebuilds the dictionary from the live port, so the getter overwrites
         /// any value set earlier that Realize has not yet applied.
@@ -150,10 +154,10 @@ namespace SolsaRel.Model {
                 if (val.Contains(":H")) {
                     string[] h5 = val.Replace(":H", "").Replace("_V_", "").Trim().Split(';');
                     if (h5.Length == 4) {
-                        double x = double.Parse(h5[0]);
-                        double y = double.Parse(h5[1]);
-                        double z = double.Parse(h5[2]);
-                        double i = double.Parse(h5[3]);
+                        double x = double.Parse(h5[0], CultureInfo.InvariantCulture);
+                        double y = double.Parse(h5[1], CultureInfo.InvariantCulture);
+                        double z = double.Parse(h5[2], CultureInfo.InvariantCulture);
+                        double i = double.Parse(h5[3], CultureInfo.InvariantCulture);
                         AddDataPoint(new Datapoint(x, y, z, i, time));
                     }
                 }
@@ -215,7 +219,7 @@ namespace SolsaRel.Model {
                 string retval = Query(_serialPort, v);
                 if (!retval.IsValid()) return 0;
                 retval = retval.Substring(2);
-                return double.Parse(retval);
+                return double.Parse(retval, CultureInfo.InvariantCulture);
             } catch (Exception ex) {
                 ErrorMessage = ex.Message;
             }
@@ -292,6 +296,11 @@ namespace SolsaRel.Model {
         /// </summary>
         internal void Stop() {
             _threadStopWatch.Stop();
+            try {
+                _serialPort.Close();
+            } catch (Exception ex) {
+                ErrorMessage = ex.Message;
+            }
         }
         internal void ZeroProbe() {
             this.Query("ZERO\r");

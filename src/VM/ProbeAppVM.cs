@@ -197,8 +197,8 @@ namespace SolsaRel.VM
 			set
 			{
 				// Switching the language saves it to settings only when it differs from the stored
-				// code, so loading the saved language writes nothing back. A null value throws at
-				// .CI.
+				// code, and never while loading, which would save the probes before they are read.
+				// A null value throws at .CI.
 				if (_selectedLanguage != value)
 				{
 					_selectedLanguage = value;
@@ -207,7 +207,10 @@ namespace SolsaRel.VM
 					if (TranslationManager.Instance.CurrentLanguage.IsNotNull() && Properties.Settings.Default.Language != TranslationManager.Instance.CurrentLanguage.TwoLetterISOLanguageName)
 					{
 						Properties.Settings.Default.Language = TranslationManager.Instance.CurrentLanguage.TwoLetterISOLanguageName;
-						SaveConfiguration();
+						if (!IsLoading)
+						{
+							SaveConfiguration();
+						}
 					}
 				}
 			}
@@ -492,9 +495,12 @@ namespace SolsaRel.VM
 
 		private void StartProbeItem(object o)
 		{
-			// Stop then Reset/Start means every start puts the shared clock back to zero for all
-			// probes, not only for the probe being started.
-			_commonStopWatch.Stop();
+			// The shared clock goes back to zero only when no probe is running, so running probes
+			// keep their time base.
+			if (!IsAnyRunning)
+			{
+				_commonStopWatch.Stop();
+			}
 			if (!_commonStopWatch.IsRunning)
 			{
 				_commonStopWatch.Reset();
@@ -514,7 +520,10 @@ namespace SolsaRel.VM
 
 		private void StartTcpItem(object o)
 		{
-			_commonStopWatch.Stop();
+			if (!IsAnyRunning)
+			{
+				_commonStopWatch.Stop();
+			}
 			if (!_commonStopWatch.IsRunning)
 			{
 				_commonStopWatch.Reset();
@@ -895,8 +904,8 @@ namespace SolsaRel.VM
 			stringBuilder.AppendLine($"StopTime,{now.ToString("HH:mm:ss")}");
 			stringBuilder.AppendLine($"Probe ID,{item.Diagnostics.ID}");
 			stringBuilder.AppendLine($"Probe SN,{item.Diagnostics.SerialNumber}");
-			stringBuilder.AppendLine($"Temperature,{item.Diagnostics.Temperature}");
-			stringBuilder.AppendLine($"Voltage,{item.Diagnostics.Voltage}");
+			stringBuilder.AppendLine(FormattableString.Invariant($"Temperature,{item.Diagnostics.Temperature}"));
+			stringBuilder.AppendLine(FormattableString.Invariant($"Voltage,{item.Diagnostics.Voltage}"));
 			stringBuilder.AppendLine($"Sample Rate,{item.Diagnostics.SampleRate}");
 			stringBuilder.AppendLine("Test Condition,Sample Data");
 			stringBuilder.AppendLine($"Samples,{item.CurrentLogSamples}");
@@ -904,10 +913,10 @@ namespace SolsaRel.VM
 			stringBuilder.AppendLine("Time Units,sec");
 			stringBuilder.AppendLine("Voltage Units,V/m");
 			stringBuilder.AppendLine("Frequency Units,Hz");
-			stringBuilder.AppendLine($"X Peak,{item.MaxDataPoint.X}");
-			stringBuilder.AppendLine($"Y Peak,{item.MaxDataPoint.Y}");
-			stringBuilder.AppendLine($"Z Peak,{item.MaxDataPoint.Z}");
-			stringBuilder.AppendLine($"C Peak,{item.MaxDataPoint.I}");
+			stringBuilder.AppendLine(FormattableString.Invariant($"X Peak,{item.MaxDataPoint.X}"));
+			stringBuilder.AppendLine(FormattableString.Invariant($"Y Peak,{item.MaxDataPoint.Y}"));
+			stringBuilder.AppendLine(FormattableString.Invariant($"Z Peak,{item.MaxDataPoint.Z}"));
+			stringBuilder.AppendLine(FormattableString.Invariant($"C Peak,{item.MaxDataPoint.I}"));
 			stringBuilder.AppendLine("EndHeader");
 			stringBuilder.AppendLine("");
 			return stringBuilder.ToString();

@@ -704,9 +704,12 @@ namespace SolsaRel.VM
             IsChecked = true;
             StopThread = false;
             // MonitorThreadFinished runs after MonitorThread in every case, because MonitorThread
-            // catches its own exceptions.
+            // catches its own exceptions. An earlier thread ends once it is no longer
+            // _monitorThread, and the new one waits for it, so one thread at a time uses the port.
+            Thread previous = _monitorThread;
             _monitorThread = new Thread(() =>
             {
+                previous?.Join();
                 MonitorThread();
                 MonitorThreadFinished();
             });
@@ -747,7 +750,7 @@ namespace SolsaRel.VM
                 IsFirstLogItem = false;
                 _offset = dp.time;
             }
-            return $"{dp.time - _offset:#.000},{ActualFrequency},{dp.x},{dp.y},{dp.z},{dp.i}";
+            return FormattableString.Invariant($"{dp.time - _offset:#.000},{ActualFrequency},{dp.x},{dp.y},{dp.z},{dp.i}");
         }
 
         public string LogPath
@@ -850,6 +853,9 @@ namespace SolsaRel.VM
 
         void MonitorThreadFinished()
         {
+            // A thread replaced by a restart leaves the running and logging state to the new one.
+            if (_monitorThread != Thread.CurrentThread)
+                return;
             IsRunning = false;
             IsLogging = false;
         }
@@ -891,7 +897,7 @@ namespace SolsaRel.VM
                 string lastFreq = "";
                 bool firstTime = true;
                 _item.StartSerialPort();
-                while (!StopThread)
+                while (!StopThread && _monitorThread == Thread.CurrentThread)
                 {
                     Thread.Sleep(SampleRate);
                     if (!IsScpiRunning)
@@ -929,7 +935,7 @@ namespace SolsaRel.VM
                                     double freq = 0;
                                     if (FreqToDouble(Frequency, out freq))
                                     {
-                                        string cmd = $"FREQ {freq}\r";
+                                        string cmd = FormattableString.Invariant($"FREQ {freq}\r");
                                         string ret = _item.Query(cmd).Trim();
                                         firstTime = true;
                                         // Any reply other than "OK" is kept as the error message
@@ -947,8 +953,6 @@ namespace SolsaRel.VM
                     }
                 }
 
-                // The port is stopped only on a normal exit; if an exception is caught, the model
-                // is not stopped here.
                 _item.Stop();
 
                 if (ErrorMessage.IsValid())
@@ -958,6 +962,7 @@ namespace SolsaRel.VM
             {
                 ErrorMessage = ex.Message;
                 _item.AddLog(ErrorMessage);
+                _item.Stop();
             }
         }
 

@@ -81,7 +81,6 @@ namespace SolsaRel.VM
                 _isLoading = true;
                 Port = _serialPort.PortName;
                 BaudRate = _serialPort.BaudRate.ToString();
-                BaudRate = "115200";
                 StopBit = _serialPort.StopBits.ToString();
                 DataBit = _serialPort.DataBits.ToString();
                 Handshake = _serialPort.Handshake.ToString();
@@ -90,7 +89,7 @@ namespace SolsaRel.VM
             }
 
             // This runs after _isLoading is cleared, so the assignment goes through OnSave and
-            // applies the full configuration to the port.
+            // applies the full configuration to the port, if there is one.
             Timeout = 5000;
         }
 
@@ -126,7 +125,7 @@ namespace SolsaRel.VM
         /// </summary>
         void OnSave()
         {
-            if (_isLoading)
+            if (_isLoading || _serialPort.IsNull())
                 return;
             Configure(_serialPort);
         }

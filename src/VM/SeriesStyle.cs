@@ -86,11 +86,11 @@ namespace SolsaRel.VM
                     break;
 
                 case LineStyles.DashDot:
-                    dashArray = new DoubleCollection { 5, 2 };
+                    dashArray = new DoubleCollection { 5, 2, 2, 2 };
                     break;
 
                 case LineStyles.DashDotDot:
-                    dashArray = new DoubleCollection { 5, 2, 2 };
+                    dashArray = new DoubleCollection { 5, 2, 2, 2, 2, 2 };
                     break;
             }
             return dashArray;
