@@ -29,12 +29,12 @@ namespace SolsaRel.Extensions {
         /// A missing key or bad value throws inside the try, leaving the properties set so far
         /// applied and the rest unchanged; the error is swallowed.
         /// </summary>
-        internal static void FromConfiguration(this SerialPort sp, ConfigurationDictionary l) {
+        internal static void FromConfiguration(this SerialPort sp, ConfigurationDictionary configuration) {
             try {
                 var map = new Dictionary<string, string>();
                 // Copying into a plain dictionary gives indexer lookups that throw on a missing
                 // key.
-                foreach (var kvp in l)
+                foreach (var kvp in configuration)
                     map[kvp.Key] = kvp.Value;
                 sp.PortName = map[ReflectionUtils.GetPropertyName(() => sp.PortName)];
                 sp.BaudRate = Convert.ToInt32(map[ReflectionUtils.GetPropertyName(() => sp.BaudRate)]);

@@ -12,9 +12,9 @@ namespace SolsaRel.Instrument
         public NetworkAddress()
         {
         }
-        public NetworkAddress(string netowrkAddress)
+        public NetworkAddress(string networkAddress)
         {
-            this.ParseAddress(netowrkAddress);
+            this.ParseAddress(networkAddress);
         }
 
         private int _port;

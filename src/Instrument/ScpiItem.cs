@@ -76,14 +76,14 @@ namespace SolsaRel.Instrument
         /// </summary>
         ScpiItem Add(string command, SimpleCommandDelegate del, bool async)
         {
-            ScpiItem sI = FindChild(command, false);
-            if (sI.IsNotNull())
+            ScpiItem item = FindChild(command, false);
+            if (item.IsNotNull())
             {
-                return sI;
+                return item;
             }
-            sI = new ScpiItem(command, del, async);
-            ScpiItems.Add(command, sI);
-            return sI;
+            item = new ScpiItem(command, del, async);
+            ScpiItems.Add(command, item);
+            return item;
         }
 
         /// <summary>
@@ -185,17 +185,16 @@ namespace SolsaRel.Instrument
         /// </summary>
         private string TrimLowerCase(string input)
         {
-            string title = "";
-            var chars = input;
-            foreach (char l in chars)
+            string prefix = "";
+            foreach (char c in input)
             {
-                if (char.IsLower(l))
+                if (char.IsLower(c))
                 {
                     break;
                 }
-                title = title + l;
+                prefix = prefix + c;
             }
-            return title;
+            return prefix;
         }
         #endregion Behaviors
     }

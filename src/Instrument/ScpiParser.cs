@@ -66,12 +66,12 @@ namespace SolsaRel.Instrument
             var list = new List<string>();
             foreach (var kvp in scpiItem.ScpiItems)
             {
-                foreach (var item2 in AppendChildNames(kvp.Value))
+                foreach (var childName in AppendChildNames(kvp.Value))
                 {
-                    var name = item2;
+                    var name = childName;
                     if (scpiItem.Name.IsValid())
                     {
-                        name = scpiItem.Name + ":" + item2;
+                        name = scpiItem.Name + ":" + childName;
                     }
                     list.Add(name);
                 }
@@ -119,16 +119,16 @@ namespace SolsaRel.Instrument
         {
             try
             {
-                var commandController = Parse(commandString);
-                if (!commandController.IsValid)
+                var commandItem = Parse(commandString);
+                if (!commandItem.IsValid)
                 {
-                    return OnUnknownCommand(commandController);
+                    return OnUnknownCommand(commandItem);
                 }
                 if (ExecutionHandler.IsNotNull())
                 {
-                    return ExecutionHandler(commandController);
+                    return ExecutionHandler(commandItem);
                 }
-                return commandController.ScpiItem.Execute(commandController);
+                return commandItem.ScpiItem.Execute(commandItem);
             }
             catch (Exception ex)
             {
@@ -145,8 +145,8 @@ namespace SolsaRel.Instrument
                 ScpiItem scpiItem;
                 bool isQuery;
                 Parse(commandString, out scpiItem, out commandParams, out isQuery);
-                var commandController = new ScpiCommandItem(null, commandString, scpiItem, commandParams, isQuery);
-                return commandController;
+                var commandItem = new ScpiCommandItem(null, commandString, scpiItem, commandParams, isQuery);
+                return commandItem;
             }
             catch (Exception e1)
             {
@@ -169,10 +169,10 @@ namespace SolsaRel.Instrument
             {
                 return false;
             }
-            var strArray2 = commandString.Trim().Split(' ');
-            var commandName = strArray2[0];
+            var words = commandString.Trim().Split(' ');
+            var commandName = words[0];
             commandParams = new List<string>();
-            foreach (var str in strArray2)
+            foreach (var str in words)
             {
                 commandParams.Add(str);
             }
@@ -202,28 +202,28 @@ namespace SolsaRel.Instrument
                     {
                         continue;
                     }
-                    var scpiCommands = Parse(cmd);
-                    if (scpiCommands.IsNull())
+                    var commandItem = Parse(cmd);
+                    if (commandItem.IsNull())
                     {
                         continue;
                     }
-                    scpiCommands.ID = id;
-                    if (!scpiCommands.IsValid)
+                    commandItem.ID = id;
+                    if (!commandItem.IsValid)
                     {
-                        AddToExecutionQueue(scpiCommands);
-                        OnUnknownCommand(scpiCommands);
+                        AddToExecutionQueue(commandItem);
+                        OnUnknownCommand(commandItem);
                     }
-                    else if (scpiCommands.IsAsynchronousCommand)
+                    else if (commandItem.IsAsynchronousCommand)
                     {
                         ThreadUtils.Run(() =>
                         {
-                            scpiCommands.Execute(scpiCommands);
+                            commandItem.Execute(commandItem);
                         });
                     }
                     else
                     {
-                        AddToExecutionQueue(scpiCommands);
-                        OnExceutionHandler(scpiCommands);
+                        AddToExecutionQueue(commandItem);
+                        OnExecutionHandler(commandItem);
                     }
                 }
             }
@@ -250,7 +250,7 @@ namespace SolsaRel.Instrument
             return false;
         }
 
-        private bool OnExceutionHandler(ScpiCommandItem sci)
+        private bool OnExecutionHandler(ScpiCommandItem sci)
         {
             if (ExecutionHandler.IsNotNull() && ExecutionHandler(sci))
             {

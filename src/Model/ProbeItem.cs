@@ -178,13 +178,13 @@ namespace SolsaRel.Model {
         /// Every query is logged with its round trip in ms, also on failure, where the log line
         /// shows the "&lt;no response&gt;" default before the exception is rethrown.
         /// </summary>
-        private string Query(SerialPort _serialPort, string q) {
+        private string Query(SerialPort port, string q) {
             _stopWatch.Reset();
             _stopWatch.Start();
             string ret = "<no response>";
             try {
-                _serialPort.Write(q);
-                ret = _serialPort.ReadLine();
+                port.Write(q);
+                ret = port.ReadLine();
                 // An empty line counts as no response.
                 if (!ret.IsValid()) ret = "<no response>";
             } catch (Exception ex) {
@@ -214,9 +214,9 @@ namespace SolsaRel.Model {
         /// Drops the first two characters of the reply, an echoed prefix, before parsing; returns 0
         /// on empty or unparsable replies.
         /// </summary>
-        private double QueryDouble(SerialPort _serialPort, string v) {
+        private double QueryDouble(SerialPort port, string v) {
             try {
-                string retval = Query(_serialPort, v);
+                string retval = Query(port, v);
                 if (!retval.IsValid()) return 0;
                 retval = retval.Substring(2);
                 return double.Parse(retval, CultureInfo.InvariantCulture);

@@ -12,10 +12,10 @@ namespace SolsaRel.VM
         /// Only the brush and thickness are refreshed, so the dash pattern and title keep the
         /// values from CreateLineSeries.
         /// </summary>
-        public static void UpdateLine(this Series l, SeriesStyle style)
+        public static void UpdateLine(this Series series, SeriesStyle style)
         {
-            l.Brush = style.CreateBrush();
-            l.Thickness = style.LineStyle.Width;
+            series.Brush = style.CreateBrush();
+            series.Thickness = style.LineStyle.Width;
         }
     }
 

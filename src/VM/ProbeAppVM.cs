@@ -240,16 +240,16 @@ namespace SolsaRel.VM
 		/// </summary>
 		private void RecalcGraph()
 		{
-			double num = 0.0;
+			double max = 0.0;
 			foreach (ProbeItemVM probeItem in ProbeItems)
 			{
 				foreach (Model.Datapoint datapoint in probeItem.Datapoints)
 				{
-					num = Math.Max(num, datapoint.max);
+					max = Math.Max(max, datapoint.max);
 				}
 			}
 			// With no datapoints the maximum becomes 0.
-			_sharedYAxis.MaximumValue = num * _yscale;
+			_sharedYAxis.MaximumValue = max * _yscale;
 			_chart.WindowRect = new Rect(0.0, 0.0, 1.0, 1.0);
 		}
 
@@ -653,15 +653,15 @@ namespace SolsaRel.VM
 		{
 			List<Color> systemColors = GetSystemColors();
 			Model.ProbeItem probeItem = new Model.ProbeItem();
-			int num = ProbeItems.Count * 3;
+			int lowerBound = ProbeItems.Count * 3;
 			int upperBound = systemColors.Count - 1;
 			// Colours are picked from index ProbeItems.Count * 3 upward, so later probes draw from
 			// the end of the Colors list. Random.Next throws once that lower bound is above Count
 			// - 1, which happens when there are many probes.
-			probeItem.XColor = systemColors[_rnd.Next(num, upperBound)];
-			probeItem.YColor = systemColors[_rnd.Next(num, upperBound)];
-			probeItem.ZColor = systemColors[_rnd.Next(num, upperBound)];
-			probeItem.IColor = systemColors[_rnd.Next(num, upperBound)];
+			probeItem.XColor = systemColors[_rnd.Next(lowerBound, upperBound)];
+			probeItem.YColor = systemColors[_rnd.Next(lowerBound, upperBound)];
+			probeItem.ZColor = systemColors[_rnd.Next(lowerBound, upperBound)];
+			probeItem.IColor = systemColors[_rnd.Next(lowerBound, upperBound)];
 			_data.Add(probeItem);
 		}
 
@@ -806,34 +806,34 @@ namespace SolsaRel.VM
 			{
 				// Axis limits are read before this point is added. In auto mode the range only
 				// grows with each point and never shrinks, until RecalcGraph rescales it.
-				double num = _sharedYAxis.MaximumValue;
-				double num2 = _sharedYAxis.MinimumValue;
+				double maximum = _sharedYAxis.MaximumValue;
+				double minimum = _sharedYAxis.MinimumValue;
 				sender.AddSeriesData(commonTime, dp);
 				if (sender.IsVisible)
 				{
-					if (double.IsNaN(num))
+					if (double.IsNaN(maximum))
 					{
-						num = 0.0;
+						maximum = 0.0;
 					}
-					if (double.IsNaN(num2))
+					if (double.IsNaN(minimum))
 					{
-						num2 = 0.0;
+						minimum = 0.0;
 					}
 					// With dp.max 2.0 and _yscale 1.05 this gives 2.1, which leaves 5% headroom
 					// above the peak.
-					double num3 = dp.max * _yscale;
+					double peak = dp.max * _yscale;
 					if (YSpan == "auto")
 					{
-						double num4 = Math.Max(num3, num);
-						double num5 = Math.Min(num3, num2);
+						double newMaximum = Math.Max(peak, maximum);
+						double newMinimum = Math.Min(peak, minimum);
 						// Equal limits would give the axis a zero-height range, for example when
 						// the first reading is 0. Forcing 0.1 keeps the plot drawable.
-						if (num4 == num5)
+						if (newMaximum == newMinimum)
 						{
-							num4 = num5 + 0.1;
+							newMaximum = newMinimum + 0.1;
 						}
-						_sharedYAxis.MaximumValue = num4;
-						_sharedYAxis.MinimumValue = num5;
+						_sharedYAxis.MaximumValue = newMaximum;
+						_sharedYAxis.MinimumValue = newMinimum;
 					}
 					else
 					{
@@ -845,9 +845,9 @@ namespace SolsaRel.VM
 							_sharedYAxis.MaximumValue = double.Parse(YSpan);
 							_sharedYAxis.MinimumValue = 0.0;
 						}
-						catch (Exception ex3)
+						catch (Exception ex)
 						{
-							ex3.Message.ToString();
+							ex.Message.ToString();
 						}
 					}
 					_sharedXAxis.MaximumValue = commonTime;
@@ -878,10 +878,10 @@ namespace SolsaRel.VM
 					streamWriter.WriteLine(FormatLogHeader());
 				}
 			}
-			using (StreamWriter streamWriter2 = File.AppendText(logFilePath))
+			using (StreamWriter streamWriter = File.AppendText(logFilePath))
 			{
 				string value = sender.FormatLogLine(dp);
-				streamWriter2.WriteLine(value);
+				streamWriter.WriteLine(value);
 			}
 			// Integer percentage, for example 37 samples of 200 gives 3700 / 200 = 18.
 			// MaxLogSamples must be non-zero here.
@@ -968,15 +968,14 @@ namespace SolsaRel.VM
 		/// </summary>
 		private string Rename(string newName, char sep = '_')
 		{
-			string[] array = newName.Split(sep);
+			string[] parts = newName.Split(sep);
 			List<string> list = new List<string>();
 			int result = 1;
-			string[] array2 = array;
-			foreach (string text in array2)
+			foreach (string part in parts)
 			{
-				if (!int.TryParse(text, out result))
+				if (!int.TryParse(part, out result))
 				{
-					list.Add(text);
+					list.Add(part);
 				}
 			}
 			result++;
