@@ -12,7 +12,7 @@ namespace SolsaRel.Extensions {
     static class ConfigExtensions {
         internal static ConfigurationDictionary ToConfiguration(this SerialPort sp) {
             var map = new Dictionary<string, string>();
-            map[ReflectionUtils.GetPropertyName(() => sp.PortName)] = sp.PortName.ToString();
+            map[ReflectionUtils.GetPropertyName(() => sp.PortName)] = sp.PortName;
             map[ReflectionUtils.GetPropertyName(() => sp.BaudRate)] = sp.BaudRate.ToString();
             map[ReflectionUtils.GetPropertyName(() => sp.DataBits)] = sp.DataBits.ToString();
             map[ReflectionUtils.GetPropertyName(() => sp.ReadTimeout)] = sp.ReadTimeout.ToString();
@@ -44,8 +44,7 @@ namespace SolsaRel.Extensions {
                 sp.Parity = EnumUtils.ToEnum<Parity>(map[ReflectionUtils.GetPropertyName(() => sp.Parity)]);
                 sp.ReadTimeout = Convert.ToInt32(map[ReflectionUtils.GetPropertyName(() => sp.ReadTimeout)]);
                 sp.WriteTimeout = Convert.ToInt32(map[ReflectionUtils.GetPropertyName(() => sp.WriteTimeout)]);
-            } catch (Exception ex) {
-                string msg = ex.Message;
+            } catch (Exception) {
             }
         }
     }

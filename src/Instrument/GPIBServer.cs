@@ -37,7 +37,7 @@ namespace SolsaRel.Instrument
         /// Milliseconds a query may hold off new listener reads while its reply is awaited.
         /// </summary>
         private int WriteTimeout = 1000;
-        System.Diagnostics.Stopwatch _writeTimer = new System.Diagnostics.Stopwatch();
+        Stopwatch _writeTimer = new Stopwatch();
 
         /// <summary>
         /// Largest number of characters taken in one synchronous read.
@@ -94,8 +94,8 @@ namespace SolsaRel.Instrument
             }
         }
 
-        System.Exception _exception;
-        public System.Exception Exception
+        Exception _exception;
+        public Exception Exception
         {
             get
             {
@@ -512,7 +512,7 @@ namespace SolsaRel.Instrument
         /// Callback for the non-polled async read. Text after the first null character is dropped
         /// before queuing.
         /// </summary>
-        private void ReadComplete(System.IAsyncResult result)
+        private void ReadComplete(IAsyncResult result)
         {
             try
             {
@@ -569,7 +569,7 @@ namespace SolsaRel.Instrument
         /// <summary>
         /// Callback for BeginWrite; removes the queued response once the write is ended.
         /// </summary>
-        private void WriteComplete(System.IAsyncResult result)
+        private void WriteComplete(IAsyncResult result)
         {
             try
             {

@@ -224,7 +224,6 @@ namespace SolsaRel.VM
 			}
 			set
 			{
-				bool flag = TranslationManager.Instance.TranslationProvider != value;
 				TranslationManager.Instance.TranslationProvider = value;
 			}
 		}
@@ -440,7 +439,6 @@ namespace SolsaRel.VM
 				StopLogItem(probeItem);
 				return;
 			}
-			TimeSpan elapsed = CommonStopwatch.Elapsed;
 			if (probeItem.IsNull())
 			{
 				ProbeItems.ForEach(delegate(ProbeItemVM pim)
@@ -506,9 +504,8 @@ namespace SolsaRel.VM
 				_commonStopWatch.Reset();
 				_commonStopWatch.Start();
 			}
-			TimeSpan elapsed = _commonStopWatch.Elapsed;
 			ProbeItemVM probeItemVM = o as ProbeItemVM;
-			(o as ProbeItemVM)?.StartMonitoring(SampleRate);
+			probeItemVM?.StartMonitoring(SampleRate);
 			if (probeItemVM.IsNull())
 			{
 				ProbeItems.ForEach(delegate(ProbeItemVM pim)
@@ -530,7 +527,7 @@ namespace SolsaRel.VM
 				_commonStopWatch.Start();
 			}
 			ProbeItemVM probeItemVM = o as ProbeItemVM;
-			(o as ProbeItemVM)?.StartTcp();
+			probeItemVM?.StartTcp();
 			if (probeItemVM.IsNull())
 			{
 				ProbeItems.ForEach(delegate(ProbeItemVM pim)
@@ -642,7 +639,6 @@ namespace SolsaRel.VM
 			Type t = typeof(Color);
 			IEnumerable<Color> collection = from info in typeof(Colors).GetProperties()
 			where info.PropertyType == t
-			select info into info
 			select (Color)info.GetValue(null, null);
 			List<Color> list = new List<Color>();
 			list.AddRange(collection);
@@ -853,11 +849,11 @@ namespace SolsaRel.VM
 					_sharedXAxis.MaximumValue = commonTime;
 					// The visible window spans the last Span seconds. With commonTime 12 and Span
 					// 30 the start clamps to 0, so the window never goes negative.
-					_sharedXAxis.MinimumValue = Math.Max(0.0, commonTime - (double)Span);
+					_sharedXAxis.MinimumValue = Math.Max(0.0, commonTime - Span);
 					// Trims the sender's buffered points that have scrolled left of the window,
 					// keeping a small margin. The margin is in whole integer seconds because 2 *
 					// SampleRate / 1000 is integer division: SampleRate 500 gives 0, 1500 gives 1.
-					sender.RemovePoints(_sharedXAxis.MinimumValue - (double)(2 * SampleRate / 1000));
+					sender.RemovePoints(_sharedXAxis.MinimumValue - 2 * SampleRate / 1000);
 				}
 				if (sender.IsStillLogging)
 				{
@@ -909,7 +905,7 @@ namespace SolsaRel.VM
 			stringBuilder.AppendLine($"Sample Rate,{item.Diagnostics.SampleRate}");
 			stringBuilder.AppendLine("Test Condition,Sample Data");
 			stringBuilder.AppendLine($"Samples,{item.CurrentLogSamples}");
-			stringBuilder.AppendLine($"Columns,{6}");
+			stringBuilder.AppendLine("Columns,6");
 			stringBuilder.AppendLine("Time Units,sec");
 			stringBuilder.AppendLine("Voltage Units,V/m");
 			stringBuilder.AppendLine("Frequency Units,Hz");

@@ -45,20 +45,20 @@ namespace SolsaRel.VM
         string _logFilePath = "";
 
         public delegate void ConfigurationChanged(ProbeItemVM sender);
-        public event ProbeItemVM.ConfigurationChanged ConfigurationChangedEvent;
+        public event ConfigurationChanged ConfigurationChangedEvent;
 
         public delegate void RemoveLines(ProbeItemVM sender, List<Series> l);
-        public event ProbeItemVM.RemoveLines RemoveLinesEvent;
+        public event RemoveLines RemoveLinesEvent;
 
         public delegate void NewPoint(ProbeItemVM sender, Datapoint dp);
-        public event ProbeItemVM.NewPoint NewPointEvent;
+        public event NewPoint NewPointEvent;
 
         public delegate void UpdateLines(ProbeItemVM dp);
-        public event ProbeItemVM.UpdateLines UpdateLinesEvent;
+        public event UpdateLines UpdateLinesEvent;
 
 
         public delegate void LoggingFinished(ProbeItemVM sender);
-        public event ProbeItemVM.LoggingFinished LoggingFinishedEvent;
+        public event LoggingFinished LoggingFinishedEvent;
 
         public ObservableCollection<string> Log { get; set; } = new ObservableCollection<string>();
 
@@ -143,7 +143,7 @@ namespace SolsaRel.VM
         {
             get
             {
-                return System.Enum.GetName(typeof(LineTypes), _item.XLineStyle.LineType);
+                return Enum.GetName(typeof(LineTypes), _item.XLineStyle.LineType);
             }
             set
             {
