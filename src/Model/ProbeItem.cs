@@ -56,7 +56,7 @@ namespace SolsaRel.Model {
         public int DiagSampleRate { get; set; } = 30;
 
         /// <summary>
-        /// Not used by the shown code.
+        /// Not used.
         /// </summary>
         char[] _buffer = new char[100];
         List<string> _log = new List<string>();

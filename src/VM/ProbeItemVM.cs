@@ -279,7 +279,7 @@ namespace SolsaRel.VM
         {
             CurrentDataPoint = dp;
 
-            // Max(dp) appears to fold dp into the peak point and report whether it changed; when
+            // Max(dp) folds dp into the peak point and reports whether it changed; when
             // it did, a copy is assigned so the property notifies with a new reference.
             if (MaxDataPoint.Max(dp))
             {
